@@ -12,6 +12,7 @@ namespace ReLoupKing
     /// <summary>One recolourable part of the character's visual, keyed to its native texture slot.</summary>
     public enum Slot
     {
+        Style,
         Hair,
         Skin,
         PantsCut,

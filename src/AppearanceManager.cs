@@ -587,7 +587,7 @@ namespace ReLoupKing
         /// the source is not CPU readable. The previous active render texture is restored before
         /// release.
         /// </summary>
-        private static Texture2D MakeReadable(Texture source)
+        internal static Texture2D MakeReadable(Texture source)
         {
             if (source == null) return null;
 
@@ -659,7 +659,7 @@ namespace ReLoupKing
             ApplyAppearanceToPlayer(localPlayer, state, -1, true);
             SyncAppearanceOverNetwork(localPlayer, state);
             CustomizerHUD.ClearError();
-            CustomizerHUD.UpdateText();
+            CustomizerHUD.Refresh();
             Plugin.Logger.LogInfo($"[SetCustomHair] Set custom hair color to #{cleanHex}");
         }
 
@@ -675,7 +675,7 @@ namespace ReLoupKing
                 if (string.IsNullOrEmpty(clipboardText))
                 {
                     Plugin.Logger.LogWarning("[ApplyClipboardHex] Clipboard is empty.");
-                    CustomizerHUD.ShowError("Presse-papier vide", 3.5f);
+                    CustomizerHUD.ShowError("Presse-papier vide");
                     return false;
                 }
 
@@ -683,7 +683,7 @@ namespace ReLoupKing
                 if (clipboardText.Length != 7 || clipboardText[0] != '#')
                 {
                     Plugin.Logger.LogWarning("[ApplyClipboardHex] Invalid clipboard format. Expected #RRGGBB (7 characters).");
-                    CustomizerHUD.ShowError("Format invalide", 3.5f);
+                    CustomizerHUD.ShowError("Format invalide");
                     return false;
                 }
 
@@ -691,7 +691,7 @@ namespace ReLoupKing
                 if (!TryParseHex(hex, out Color32 col))
                 {
                     Plugin.Logger.LogWarning("[ApplyClipboardHex] Invalid hex characters in clipboard.");
-                    CustomizerHUD.ShowError("Hex invalide", 3.5f);
+                    CustomizerHUD.ShowError("Hex invalide");
                     return false;
                 }
 
@@ -706,7 +706,7 @@ namespace ReLoupKing
             catch (Exception ex)
             {
                 Plugin.Logger.LogError("[ApplyClipboardHex] Error applying clipboard hex: " + ex.GetType().Name);
-                CustomizerHUD.ShowError("Erreur", 3.5f);
+                CustomizerHUD.ShowError("Erreur");
                 return false;
             }
         }
@@ -731,7 +731,7 @@ namespace ReLoupKing
 
             RefreshAllPlayersAppearance();
             CustomizerHUD.ClearError();
-            CustomizerHUD.UpdateText();
+            CustomizerHUD.Refresh();
             Plugin.Logger.LogInfo("Character appearance reset to defaults.");
         }
 
@@ -761,7 +761,7 @@ namespace ReLoupKing
             SyncAppearanceOverNetwork(localPlayer, state);
 
             CustomizerHUD.ClearError();
-            CustomizerHUD.UpdateText();
+            CustomizerHUD.Refresh();
         }
 
         /// <summary>

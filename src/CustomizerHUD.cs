@@ -65,7 +65,7 @@ namespace ReLoupKing
         private static float _s;
         private static float _v;
         private static DragTarget _drag;
-        private static ColorChoice? _previousColor;
+        private static ColorChoice _previousColor;
         private static bool _pickerEdited;
         private static bool _clipboardValid;
         private static string? _clipboardHex;
@@ -137,7 +137,7 @@ namespace ReLoupKing
             {
                 // Hiding always locks the menu. The cursor is only handed back to the game outside
                 // the main menu.
-                LockMenu(GameManager.LocalGameState != GameState.MainMenu);
+                LockMenu(GameManager.LocalGameState != GameState.EGameState.MainMenu);
             }
             _root.SetActive(visible);
             if (visible)
@@ -186,7 +186,7 @@ namespace ReLoupKing
             _drag = DragTarget.None;
             ResetButtonColors();
             // At the main menu the game's cursor is left as it is.
-            if (restoreCursor && GameManager.LocalGameState != GameState.MainMenu)
+            if (restoreCursor && GameManager.LocalGameState != GameState.EGameState.MainMenu)
             {
                 GameManager.Instance?.gameUI?.UpdateCursor(false);
             }

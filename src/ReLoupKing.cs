@@ -874,6 +874,14 @@ public static class AppearanceService
 		}
 	}
 
+	public static void NextSlot()
+	{
+		// Cycles through every slot, option slots included, wrapping from the last back to the
+		// first.
+		ActiveSlot = Catalog.Slots[((int)ActiveSlot + 1) % Catalog.Slots.Length];
+		CustomizerHUD.Refresh();
+	}
+
 	public static void CycleSlot(Slot slot, int delta)
 	{
 		ActiveSlot = slot;

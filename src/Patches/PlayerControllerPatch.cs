@@ -132,7 +132,7 @@ namespace ReLoupKing.Patches
                     }
                     if (Input.GetKeyDown(KeyCode.K))
                     {
-                        AppearanceService.PasteHex();
+                        AppearanceService.ToggleMenuLock();
                     }
                     if (Input.GetKeyDown(KeyCode.L))
                     {
@@ -143,11 +143,11 @@ namespace ReLoupKing.Patches
                     // whatever the delta.
                     if (scroll > 0.1f)
                     {
-                        AppearanceService.Cycle(1);
+                        AppearanceService.CycleSlot(AppearanceService.ActiveSlot, 1);
                     }
                     else if (scroll < -0.1f)
                     {
-                        AppearanceService.Cycle(-1);
+                        AppearanceService.CycleSlot(AppearanceService.ActiveSlot, -1);
                     }
                 }
 
