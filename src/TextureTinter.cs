@@ -23,8 +23,8 @@ namespace ReLoupKing
             ("hair", Slot.Hair, 0, 725, 497, 1360),
             ("skin", Slot.Skin, 726, 2047, 1361, 2047),
             ("pants", Slot.Pants, 726, 2047, 1000, 1360),
-            (Legs, Slot.Pants, 726, 2047, 640, 999),
             ("boots", Slot.Boots, 726, 2047, 0, 639),
+            (Legs, Slot.Pants, 726, 2047, 640, 999),
         };
 
         /// <summary>
