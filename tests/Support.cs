@@ -35,6 +35,12 @@ namespace ReLoupKing.Tests
             return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
         }
 
+        /// <summary>Commands that click the panel element at the path, then let a frame pass.</summary>
+        public static string Click(string path) => $"point {path} 0.5 0.5; press; frames 1; release; frames 1";
+
+        /// <summary>The local player in the lobby with the mirror open and the panel unlocked.</summary>
+        public const string Unlocked = "join 1 alice; mirror on; frames 1; key K; frames 1";
+
         /// <summary>The last line that starts with the prefix, as show printed it.</summary>
         public static string Last(string[] lines, string prefix) => lines.Last(l => l.StartsWith(prefix));
     }

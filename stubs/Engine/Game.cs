@@ -10,16 +10,20 @@ using Fusion;
 using TMPro;
 using UnityEngine;
 
+/// <summary>Networked strings read as empty until set.</summary>
 public struct NetworkPlayerData
 {
-    public string ID;
-    public string Username;
+    private readonly string _id;
+    private readonly string _username;
 
     public NetworkPlayerData(string id, string username)
     {
-        ID = id;
-        Username = username;
+        _id = id;
+        _username = username;
     }
+
+    public string ID => _id ?? string.Empty;
+    public string Username => _username ?? string.Empty;
 }
 
 public sealed class LocalCameraHandler
