@@ -63,6 +63,17 @@ namespace ReLoupKing.Tests
         }
 
         public Host Host { get; }
+
+        /// <summary>What show prints.</summary>
+        public string[] Show()
+        {
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Host.Run("show");
+            Console.SetOut(console);
+            return output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        }
     }
 
     [CollectionDefinition("in-process host")]
