@@ -27,12 +27,19 @@ namespace ReLoupKing.Tests
             };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
             if (lnr) start.ArgumentList.Add("--lnr");
-            using Process process = Process.Start(start)!;
-            process.StandardInput.Write(commands.Replace("; ", "\n") + "\n");
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000));
-            return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
+            try
+            {
+                using Process process = Process.Start(start)!;
+                process.StandardInput.Write(commands.Replace("; ", "\n") + "\n");
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
+            }
+            finally
+            {
+                if (folder == null) Directory.Delete(start.WorkingDirectory, true);
+            }
         }
 
         /// <summary>Commands that click the panel element at the path, then let a frame pass.</summary>
