@@ -99,7 +99,7 @@ namespace ReLoupKing.Example
                     case "mirror": _gameUI.ShowPregameShortcutSkin(a[1] == "on"); break;
                     case "preview": if (a[1] == "on") _previewCamera.DisplayPreviewCamera(true); else _previewCamera.DisableCamera(); break;
                     case "key": Input.QueueKey(Enum.Parse<KeyCode>(a[1], true)); break;
-                    case "scroll": Input.QueueScroll(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture)); break;
+                    case "scroll": Input.QueueScroll(Number(a[1])); break;
                     case "point": Input.PointAt(Find(a[1]), Number(a[2]), Number(a[3])); break;
                     case "press": Input.Press(); break;
                     case "release": Input.Release(); break;

@@ -87,9 +87,9 @@ namespace LycansNewRoles
         {
             MagicianIllusion illusion = changed.Behaviour;
             PlayerController target = PlayerRegistry.GetPlayer(illusion.TargetRef);
-            PlayerCustom custom = target != null ? PlayerCustomRegistry.GetPlayer(target.Ref) : null;
             if (target != null)
             {
+                PlayerCustom custom = PlayerCustomRegistry.GetPlayer(target.Ref);
                 illusion._villagerMeshRenderer.material.mainTexture = ColorManager.GetTexture(custom?.OutfitIndex() ?? target.Index);
             }
         }
