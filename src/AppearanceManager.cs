@@ -95,6 +95,11 @@ namespace ReLoupKing
         public const int MaxCachedTextures = 32;
 
         /// <summary>
+        /// The texture each player was last given, so eviction never destroys one still worn.
+        /// </summary>
+        private static readonly Dictionary<PlayerRef, Texture> DisplayedTextures = new Dictionary<PlayerRef, Texture>();
+
+        /// <summary>
         /// Per-player resolved hair state; cleared per player by InvalidatePlayerCache and in full
         /// by ClearAllPlayerCaches.
         /// </summary>
@@ -297,12 +302,14 @@ namespace ReLoupKing
         {
             PlayerHairStates.Remove(playerRef);
             OriginalTextures.Remove(playerRef);
+            DisplayedTextures.Remove(playerRef);
         }
 
         public static void ClearAllPlayerCaches()
         {
             PlayerHairStates.Clear();
             OriginalTextures.Clear();
+            DisplayedTextures.Clear();
             ClearTextureCache();
         }
 
@@ -424,6 +431,7 @@ namespace ReLoupKing
                 if (tintedTexture != null)
                 {
                     meshRenderer.material.mainTexture = tintedTexture;
+                    DisplayedTextures[player.Ref] = tintedTexture;
                 }
 
                 // Pass false to preview a state without replacing what GetPlayerHairState returns
@@ -511,13 +519,16 @@ namespace ReLoupKing
             readableBase.Apply(false, false);
             readableBase.name = "Tinted_" + cacheKey;
 
-            // Evicts the oldest entries and destroys their textures before adding a new one,
-            // keeping at most MaxCachedTextures.
-            while (TextureCache.Count >= MaxCachedTextures && TextureCacheLru.Count > 0)
+            // Evicts the oldest entries that no player still wears and destroys their textures
+            // before adding a new one, keeping at most MaxCachedTextures beside those still worn.
+            var node = TextureCacheLru.First;
+            while (TextureCache.Count >= MaxCachedTextures && node != null)
             {
-                var oldest = TextureCacheLru.First.Value;
-                TextureCacheLru.RemoveFirst();
-                if (TextureCache.TryGetValue(oldest, out var old) && old != null)
+                var oldest = node.Value;
+                node = node.Next;
+                if (TextureCache.TryGetValue(oldest, out var old) && DisplayedTextures.ContainsValue(old)) continue;
+                TextureCacheLru.Remove(oldest);
+                if (old != null)
                 {
                     UnityEngine.Object.Destroy(old);
                 }

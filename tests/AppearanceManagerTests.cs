@@ -101,7 +101,7 @@ namespace ReLoupKing.Tests
         }
 
         [Fact]
-        public void TintCacheKeepsThirtyTwoAndDestroysTheLeastRecentlyUsed()
+        public void TintCacheKeepsThirtyTwoAndDestroysTheLeastRecentlyUsedThatNoPlayerWears()
         {
             AppearanceManager.ClearTextureCache();
             Texture2D outfit = Outfit(GameHair);
@@ -111,6 +111,12 @@ namespace ReLoupKing.Tests
             Assert.True(tinted[1] == null);
             Assert.False(tinted[0] == null);
             Assert.False(tinted[2] == null);
+            _host.Host.Run("join 5 eve");
+            AppearanceManager.ApplyAppearanceToPlayer(_host.Host.Player(5), 4, 40);
+            Material worn = _host.Host.Player(5).GetComponentInChildren<SkinnedMeshRenderer>(true).material;
+            foreach (int i in Enumerable.Range(0, 40)) AppearanceManager.GetTintedTexture(outfit, i, 2);
+            Assert.False(worn.mainTexture == null);
+            _host.Host.Run("leave 5");
         }
 
         [Fact]
