@@ -570,11 +570,11 @@ public static class AppearanceCodec
 			return text;
 		}
 		StringBuilder stringBuilder = new StringBuilder(text, text.Length + 32);
-		stringBuilder.Append("#rk=");
+		stringBuilder.Append(Tag);
 		// One digit packs both options as '0' + PantsCut + 2 * Style. With two cuts and two styles
 		// it is '0' to '3'; for example Style 1 with shorts gives '3'. DecodePayload splits it
 		// back with % 2 and / 2.
-		stringBuilder.Append((char)(48 + appearance.PantsCut + 2 * appearance.Style));
+		stringBuilder.Append((char)('0' + appearance.PantsCut + 2 * appearance.Style));
 		// Colours are written in the order of the Slot enum values, and DecodePayload reads them
 		// in the same order. Reordering the enum changes what other players decode.
 		Slot[] slots = Catalog.Slots;
@@ -588,13 +588,13 @@ public static class AppearanceCodec
 			if (color.IsCustom)
 			{
 				int num = color.Color.ToInt();
-				stringBuilder.Append('X');
+				stringBuilder.Append(CustomMarker);
 				// A custom colour is 'X' followed by its 24 bits as four base64url characters,
 				// high six bits first. For example Rgb(210, 85, 30) = 0xD2551E splits into 52, 37,
 				// 20, 30 and encodes as "X0lUe".
 				for (int num2 = 18; num2 >= 0; num2 -= 6)
 				{
-					stringBuilder.Append("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789-_"[(num >> num2) & 0x3F]);
+					stringBuilder.Append(Base64Url[(num >> num2) & 0x3F]);
 				}
 			}
 			else
@@ -602,7 +602,7 @@ public static class AppearanceCodec
 				// Preset indices are single characters from 0-9 then a-z, so palette index 19 is
 				// 'j'. This only works while palettes stay within 36 entries, and 'X' never
 				// collides because it is uppercase.
-				stringBuilder.Append("0123456789abcdefghijklmnopqrstuvwxyz"[color.Preset]);
+				stringBuilder.Append(PresetDigits[color.Preset]);
 			}
 		}
 		return stringBuilder.ToString();
@@ -619,7 +619,7 @@ public static class AppearanceCodec
 		Match match = TagRegex.Match(id);
 		if (match.Success)
 		{
-			return DecodePayload(match.Value.Substring("#rk=".Length));
+			return DecodePayload(match.Value.Substring(Tag.Length));
 		}
 		Match match2 = LegacyHairRegex.Match(id);
 		if (!match2.Success)
@@ -682,7 +682,7 @@ public static class AppearanceCodec
 		{
 			return false;
 		}
-		value = s[pos++] - 48;
+		value = s[pos++] - '0';
 		return true;
 	}
 
@@ -693,7 +693,7 @@ public static class AppearanceCodec
 		{
 			return false;
 		}
-		if (s[pos] == 'X')
+		if (s[pos] == CustomMarker)
 		{
 			// An 'X' needs four more characters after it, five in total.
 			if (pos + 5 > s.Length)
@@ -703,7 +703,7 @@ public static class AppearanceCodec
 			int num = 0;
 			for (int i = 1; i <= 4; i++)
 			{
-				int num2 = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789-_".IndexOf(s[pos + i]);
+				int num2 = Base64Url.IndexOf(s[pos + i]);
 				if (num2 < 0)
 				{
 					return false;
@@ -714,7 +714,7 @@ public static class AppearanceCodec
 			color = ColorChoice.FromCustom(Rgb.FromInt(num));
 			return true;
 		}
-		int index = "0123456789abcdefghijklmnopqrstuvwxyz".IndexOf(s[pos]);
+		int index = PresetDigits.IndexOf(s[pos]);
 		// A preset character beyond this slot's palette rejects the payload instead of being
 		// clamped.
 		if (index < 0 || index >= Catalog.Palette(slot).Length)
@@ -944,11 +944,11 @@ public static class AppearanceService
 	public static void SetLocal(Appearance a)
 	{
 		_local = a;
-		// These deadlines are ApplyDelay and SyncDelay. Each call pushes them forward, so rapid
-		// changes such as dragging a picker repaint once and save and broadcast once they settle.
+		// Each call pushes these deadlines forward, so rapid changes such as dragging a picker
+		// repaint once and save and broadcast once they settle.
 		// Unscaled time keeps the timers running when the time scale changes.
-		_applyAt = Time.unscaledTime + 0.1f;
-		_syncAt = Time.unscaledTime + 0.4f;
+		_applyAt = Time.unscaledTime + ApplyDelay;
+		_syncAt = Time.unscaledTime + SyncDelay;
 		CustomizerHUD.ClearError();
 		CustomizerHUD.Refresh();
 	}
@@ -1018,15 +1018,15 @@ public static class AppearanceService
 	public static string TagLocalId(string? id)
 	{
 		string text = AppearanceCodec.Encode(id, Local);
-		// 64 is MaxIdLength. An ID that is too long is sent without any tag, so other players
+		// An ID that is too long is sent without any tag, so other players
 		// decode the default look. The warning is logged only once per run because the flag is
 		// static.
-		if (text.Length > 64)
+		if (text.Length > AppearanceCodec.MaxIdLength)
 		{
 			if (!_longIdWarned)
 			{
 				_longIdWarned = true;
-				Plugin.Logger.LogWarning($"Player ID too long to carry the appearance ({text.Length} > {64}); other players will see the default look.");
+				Plugin.Logger.LogWarning($"Player ID too long to carry the appearance ({text.Length} > {AppearanceCodec.MaxIdLength}); other players will see the default look.");
 			}
 			return AppearanceCodec.StripTags(id);
 		}
