@@ -35,22 +35,22 @@ public readonly struct Rgb : IEquatable<Rgb>
 		{
 			return false;
 		}
-		string text2 = text.Trim();
-		if (text2.Length > 0 && text2[0] == '#')
+		string hex = text.Trim();
+		if (hex.Length > 0 && hex[0] == '#')
 		{
-			text2 = text2.Substring(1);
+			hex = hex.Substring(1);
 		}
-		if (text2.Length != 6)
+		if (hex.Length != 6)
 		{
 			return false;
 		}
 		// AllowHexSpecifier rejects signs and a "0x" prefix, and six hex digits always fit in 24
 		// bits.
-		if (!uint.TryParse(text2, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var result))
+		if (!uint.TryParse(hex, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var rgb))
 		{
 			return false;
 		}
-		color = new Rgb((byte)(result >> 16), (byte)(result >> 8), (byte)result);
+		color = new Rgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 		return true;
 	}
 
@@ -71,82 +71,82 @@ public readonly struct Rgb : IEquatable<Rgb>
 		v = Clamp01(v);
 		if (s <= 0f)
 		{
-			byte b = ToByte(v);
-			return new Rgb(b, b, b);
+			byte grey = ToByte(v);
+			return new Rgb(grey, grey, grey);
 		}
-		float num = h * 6f;
-		int num2 = (int)Math.Floor(num);
-		float num3 = num - (float)num2;
-		float num4 = v * (1f - s);
-		float num5 = v * (1f - s * num3);
-		float num6 = v * (1f - s * (1f - num3));
-		float item;
-		float item2;
-		float item3;
-		switch (num2 % 6)
+		float scaled = h * 6f;
+		int sector = (int)Math.Floor(scaled);
+		float fraction = scaled - sector;
+		float low = v * (1f - s);
+		float falling = v * (1f - s * fraction);
+		float rising = v * (1f - s * (1f - fraction));
+		float red;
+		float green;
+		float blue;
+		switch (sector % 6)
 		{
 		case 0:
-			item = v;
-			item2 = num6;
-			item3 = num4;
+			red = v;
+			green = rising;
+			blue = low;
 			break;
 		case 1:
-			item = num5;
-			item2 = v;
-			item3 = num4;
+			red = falling;
+			green = v;
+			blue = low;
 			break;
 		case 2:
-			item = num4;
-			item2 = v;
-			item3 = num6;
+			red = low;
+			green = v;
+			blue = rising;
 			break;
 		case 3:
-			item = num4;
-			item2 = num5;
-			item3 = v;
+			red = low;
+			green = falling;
+			blue = v;
 			break;
 		case 4:
-			item = num6;
-			item2 = num4;
-			item3 = v;
+			red = rising;
+			green = low;
+			blue = v;
 			break;
 		default:
-			item = v;
-			item2 = num4;
-			item3 = num5;
+			red = v;
+			green = low;
+			blue = falling;
 			break;
 		}
-		return new Rgb(ToByte(item), ToByte(item2), ToByte(item3));
+		return new Rgb(ToByte(red), ToByte(green), ToByte(blue));
 	}
 
 	public void ToHsv(out float h, out float s, out float v)
 	{
-		float num = (float)R / 255f;
-		float num2 = (float)G / 255f;
-		float num3 = (float)B / 255f;
-		float num4 = Math.Max(num, Math.Max(num2, num3));
-		float num5 = Math.Min(num, Math.Min(num2, num3));
-		float num6 = num4 - num5;
-		v = num4;
-		s = ((num4 > 0f) ? (num6 / num4) : 0f);
-		if (num6 <= 0f)
+		float r = R / 255f;
+		float g = G / 255f;
+		float b = B / 255f;
+		float max = Math.Max(r, Math.Max(g, b));
+		float min = Math.Min(r, Math.Min(g, b));
+		float delta = max - min;
+		v = max;
+		s = ((max > 0f) ? (delta / max) : 0f);
+		if (delta <= 0f)
 		{
 			h = 0f;
 			return;
 		}
-		if (num4 == num)
+		if (max == r)
 		{
 			// When red is the maximum and green is below blue, 6 is added to keep the hue
 			// positive. For example, pure blue gives (0 - 0) / 1 + 4 = 4, then h = 4 / 6 ≈ 0.667.
-			h = (num2 - num3) / num6 + ((num2 < num3) ? 6f : 0f);
+			h = (g - b) / delta + ((g < b) ? 6f : 0f);
 		}
-		else if (num4 == num2)
+		else if (max == g)
 		{
-			h = (num3 - num) / num6 + 2f;
+			h = (b - r) / delta + 2f;
 		}
 		else
 		{
-			h = (num - num2) / num6 + 4f;
+			h = (r - g) / delta + 4f;
 		}
 		h /= 6f;
 		if (h < 0f)
@@ -202,9 +202,8 @@ public readonly struct Rgb : IEquatable<Rgb>
 
 	public override bool Equals(object? obj)
 	{
-		if (obj is Rgb)
+		if (obj is Rgb other)
 		{
-			Rgb other = (Rgb)obj;
 			return Equals(other);
 		}
 		return false;
@@ -251,10 +250,10 @@ public readonly struct ColorChoice : IEquatable<ColorChoice>
 
 	public static ColorChoice FromPreset(Slot slot, int index)
 	{
-		Rgb[] array = Catalog.Palette(slot);
+		Rgb[] palette = Catalog.Palette(slot);
 		// An out-of-range index becomes 0, not the nearest valid entry.
-		index = Catalog.Clamp(index, array.Length);
-		return new ColorChoice(index, array[index]);
+		index = Catalog.Clamp(index, palette.Length);
+		return new ColorChoice(index, palette[index]);
 	}
 
 	public static ColorChoice FromCustom(Rgb color)
@@ -273,9 +272,8 @@ public readonly struct ColorChoice : IEquatable<ColorChoice>
 
 	public override bool Equals(object? obj)
 	{
-		if (obj is ColorChoice)
+		if (obj is ColorChoice other)
 		{
-			ColorChoice other = (ColorChoice)obj;
 			return Equals(other);
 		}
 		return false;
@@ -385,9 +383,8 @@ public readonly struct Appearance : IEquatable<Appearance>
 
 	public override bool Equals(object? obj)
 	{
-		if (obj is Appearance)
+		if (obj is Appearance other)
 		{
-			Appearance other = (Appearance)obj;
 			return Equals(other);
 		}
 		return false;
@@ -561,15 +558,15 @@ public static class AppearanceCodec
 	{
 		// Old "#rk=" and "#hair=" tags are removed first, so encoding an already tagged ID
 		// replaces the tag instead of stacking a second one.
-		string text = StripTags(id);
+		string untagged = StripTags(id);
 		// The default look adds no tag, and a missing tag decodes to null, which Resolve turns
 		// back into Appearance.Default. A custom colour equal to palette entry 0 is not equal to
 		// the default and is still encoded.
 		if (appearance.Equals(Appearance.Default))
 		{
-			return text;
+			return untagged;
 		}
-		StringBuilder stringBuilder = new StringBuilder(text, text.Length + 32);
+		StringBuilder stringBuilder = new StringBuilder(untagged, untagged.Length + 32);
 		stringBuilder.Append(Tag);
 		// One digit packs both options as '0' + PantsCut + 2 * Style. With two cuts and two styles
 		// it is '0' to '3'; for example Style 1 with shorts gives '3'. DecodePayload splits it
@@ -587,14 +584,14 @@ public static class AppearanceCodec
 			ColorChoice color = appearance.GetColor(slot);
 			if (color.IsCustom)
 			{
-				int num = color.Color.ToInt();
+				int rgb = color.Color.ToInt();
 				stringBuilder.Append(CustomMarker);
 				// A custom colour is 'X' followed by its 24 bits as four base64url characters,
 				// high six bits first. For example Rgb(210, 85, 30) = 0xD2551E splits into 52, 37,
 				// 20, 30 and encodes as "X0lUe".
-				for (int num2 = 18; num2 >= 0; num2 -= 6)
+				for (int shift = 18; shift >= 0; shift -= 6)
 				{
-					stringBuilder.Append(Base64Url[(num >> num2) & 0x3F]);
+					stringBuilder.Append(Base64Url[(rgb >> shift) & 0x3F]);
 				}
 			}
 			else
@@ -621,39 +618,39 @@ public static class AppearanceCodec
 		{
 			return DecodePayload(match.Value.Substring(Tag.Length));
 		}
-		Match match2 = LegacyHairRegex.Match(id);
-		if (!match2.Success)
+		Match legacyMatch = LegacyHairRegex.Match(id);
+		if (!legacyMatch.Success)
 		{
 			return null;
 		}
-		ColorChoice value;
+		ColorChoice hair;
 		Rgb color;
-		if (match2.Groups[1].Success && Rgb.TryParseHex(match2.Groups[1].Value, out color))
+		if (legacyMatch.Groups[1].Success && Rgb.TryParseHex(legacyMatch.Groups[1].Value, out color))
 		{
-			value = ColorChoice.FromCustom(color);
+			hair = ColorChoice.FromCustom(color);
 		}
 		else
 		{
-			if (!int.TryParse(match2.Groups[2].Value, out var result))
+			if (!int.TryParse(legacyMatch.Groups[2].Value, out var preset))
 			{
 				return null;
 			}
 			// An out-of-range legacy preset number falls back to index 0 through FromPreset.
-			value = ColorChoice.FromPreset(Slot.Hair, result);
+			hair = ColorChoice.FromPreset(Slot.Hair, preset);
 		}
-		return Appearance.Default.WithColor(Slot.Hair, value);
+		return Appearance.Default.WithColor(Slot.Hair, hair);
 	}
 
 	private static Appearance? DecodePayload(string payload)
 	{
 		int pos = 0;
-		if (!TryReadDigit(payload, ref pos, out var value))
+		if (!TryReadDigit(payload, ref pos, out var options))
 		{
 			return null;
 		}
 		// Only digits 0-9 are accepted here. A digit above 3 gives a Style that the Appearance
 		// constructor clamps back to 0.
-		Appearance result = Appearance.Default.WithOption(Slot.PantsCut, value % 2).WithOption(Slot.Style, value / 2);
+		Appearance appearance = Appearance.Default.WithOption(Slot.PantsCut, options % 2).WithOption(Slot.Style, options / 2);
 		Slot[] slots = Catalog.Slots;
 		foreach (Slot slot in slots)
 		{
@@ -663,7 +660,7 @@ public static class AppearanceCodec
 				{
 					return null;
 				}
-				result = result.WithColor(slot, color);
+				appearance = appearance.WithColor(slot, color);
 			}
 		}
 		// TagRegex is greedy, so any extra character after the last colour makes the whole tag
@@ -672,7 +669,7 @@ public static class AppearanceCodec
 		{
 			return null;
 		}
-		return result;
+		return appearance;
 	}
 
 	private static bool TryReadDigit(string s, ref int pos, out int value)
@@ -700,18 +697,18 @@ public static class AppearanceCodec
 			{
 				return false;
 			}
-			int num = 0;
+			int rgb = 0;
 			for (int i = 1; i <= 4; i++)
 			{
-				int num2 = Base64Url.IndexOf(s[pos + i]);
-				if (num2 < 0)
+				int digit = Base64Url.IndexOf(s[pos + i]);
+				if (digit < 0)
 				{
 					return false;
 				}
-				num = (num << 6) | num2;
+				rgb = (rgb << 6) | digit;
 			}
 			pos += 5;
-			color = ColorChoice.FromCustom(Rgb.FromInt(num));
+			color = ColorChoice.FromCustom(Rgb.FromInt(rgb));
 			return true;
 		}
 		int index = PresetDigits.IndexOf(s[pos]);
@@ -815,22 +812,22 @@ public static class AppearanceService
 			{
 				return;
 			}
-			PlayerController playerController = ((!appearance.HasValue) ? LycansNewRolesCompat.ShownIdentity(player) : player);
-			Appearance appearance2 = appearance ?? Resolve(playerController);
+			PlayerController shown = ((!appearance.HasValue) ? LycansNewRolesCompat.ShownIdentity(player) : player);
+			Appearance look = appearance ?? Resolve(shown);
 			if (outfitIndex < 0)
 			{
-				outfitIndex = LycansNewRolesCompat.GetOutfitIndex(playerController);
+				outfitIndex = LycansNewRolesCompat.GetOutfitIndex(shown);
 			}
-			Hairstyles.Apply(villagerRenderer, appearance2.Style, appearance2.Hair.Color);
+			Hairstyles.Apply(villagerRenderer, look.Style, look.Hair.Color);
 			// When no outfit texture is found, the base of the current texture is tinted instead.
-			Texture texture = GetOutfitTexture(outfitIndex) ?? TextureTinter.BaseOf(material.mainTexture);
-			Texture texture2 = TextureTinter.Get(villagerRenderer, texture, appearance2);
+			Texture baseTexture = GetOutfitTexture(outfitIndex) ?? TextureTinter.BaseOf(material.mainTexture);
+			Texture tinted = TextureTinter.Get(villagerRenderer, baseTexture, look);
 			// The texture is assigned, and the change logged, only when the result differs from
 			// the current one.
-			if (texture2 != null && material.mainTexture != texture2)
+			if (tinted != null && material.mainTexture != tinted)
 			{
-				material.mainTexture = texture2;
-				Plugin.Logger.LogInfo($"[Appearance] {player.Ref} (outfit {outfitIndex}): {appearance2}");
+				material.mainTexture = tinted;
+				Plugin.Logger.LogInfo($"[Appearance] {player.Ref} (outfit {outfitIndex}): {look}");
 			}
 		}
 		catch (Exception ex)
@@ -855,8 +852,8 @@ public static class AppearanceService
 
 	public static void ApplyAll()
 	{
-		PlayerController[] array = UnityEngine.Object.FindObjectsOfType<PlayerController>();
-		foreach (PlayerController player in array)
+		PlayerController[] players = UnityEngine.Object.FindObjectsOfType<PlayerController>();
+		foreach (PlayerController player in players)
 		{
 			Apply(player);
 		}
@@ -1017,19 +1014,19 @@ public static class AppearanceService
 
 	public static string TagLocalId(string? id)
 	{
-		string text = AppearanceCodec.Encode(id, Local);
+		string tagged = AppearanceCodec.Encode(id, Local);
 		// An ID that is too long is sent without any tag, so other players
 		// decode the default look. The warning is logged only once per run because the flag is
 		// static.
-		if (text.Length > AppearanceCodec.MaxIdLength)
+		if (tagged.Length > AppearanceCodec.MaxIdLength)
 		{
 			if (!_longIdWarned)
 			{
 				_longIdWarned = true;
-				Plugin.Logger.LogWarning($"Player ID too long to carry the appearance ({text.Length} > {AppearanceCodec.MaxIdLength}); other players will see the default look.");
+				Plugin.Logger.LogWarning($"Player ID too long to carry the appearance ({tagged.Length} > {AppearanceCodec.MaxIdLength}); other players will see the default look.");
 			}
 			return AppearanceCodec.StripTags(id);
 		}
-		return text;
+		return tagged;
 	}
 }
