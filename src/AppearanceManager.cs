@@ -496,8 +496,8 @@ namespace ReLoupKing
 
             // Region coordinates are authored for a 2048-pixel texture; on a 1024-wide texture x
             // 725 becomes 362.
-            float scaleX = (float)width / 2048f;
-            float scaleY = (float)height / 2048f;
+            float scaleX = width / 2048f;
+            float scaleY = height / 2048f;
 
             Color32 targetHairColor = hairState.Color;
             byte hr = targetHairColor.r;

@@ -252,7 +252,7 @@ namespace ReLoupKing
                 // Edits are applied live while dragging, so cancelling has to write back the
                 // colour captured in OpenPicker. IsPickerOpen is only set true in OpenPicker,
                 // which always sets _previousColor first.
-                AppearanceService.SetColor(slot, _previousColor!);
+                AppearanceService.SetColor(slot, _previousColor);
             }
             Refresh();
         }
@@ -319,7 +319,7 @@ namespace ReLoupKing
             // between is undone.
             UnlockCursor();
 
-            Vector2 mouse = (Vector2)Input.mousePosition;
+            Vector2 mouse = Input.mousePosition;
             if (IsPickerOpen)
             {
                 TickPicker(mouse);
@@ -521,7 +521,7 @@ namespace ReLoupKing
                     if (_pickerSlotText != null)
                     {
                         string label = Catalog.Label(slot, a);
-                        _pickerSlotText.text = "<b><color=#FFFFFF>" + label + "</color></b>  <color=#FFCC00>#"
+                        _pickerSlotText.text = "<b><color=#FFFFFF>" + label + "</color></b>  <color=" + Accent + ">#"
                             + c.Color.ToHex() + "</color>";
                     }
                     UpdatePickerCursors();
@@ -1127,7 +1127,7 @@ namespace ReLoupKing
             return go;
         }
 
-        private static Image CreateSwatch(Transform parent, float size = 26f)
+        private static Image CreateSwatch(Transform parent, float size = SwatchSize)
         {
             var img = CreateImage("Swatch", parent, Color.white);
             img.sprite = CircleSprite();
